@@ -23,7 +23,7 @@ namespace LORSANIX
         {
             return (ICommand)obj.GetValue(CommandProperty);
         }
-        public static void SetCommand(DependencyObject obj, bool value)
+        public static void SetCommand(DependencyObject obj, ICommand value)
         {
             obj.SetValue(CommandProperty, value);
         }

@@ -17,7 +17,7 @@ namespace LORSANIX
 
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value",
             typeof(double), typeof(PYSlider), new FrameworkPropertyMetadata(10.0,
-                FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, null,
+                FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, PlaceGrip,
                     (target, value) => Constrain((double)value,
                         (target as PYSlider).Minimum, (target as PYSlider).Maximum)));
 
@@ -29,7 +29,7 @@ namespace LORSANIX
 
         public static readonly DependencyProperty MinimumProperty
             = DependencyProperty.Register("Minimum",
-                typeof(double), typeof(PYSlider), new FrameworkPropertyMetadata(1.0));
+                typeof(double), typeof(PYSlider), new FrameworkPropertyMetadata(1.0, PlaceGrip));
 
         public double Minimum
         {
@@ -39,7 +39,7 @@ namespace LORSANIX
 
         public static readonly DependencyProperty MaximumProperty
             = DependencyProperty.Register("Maximum",
-                typeof(double), typeof(PYSlider), new FrameworkPropertyMetadata(100.0));
+                typeof(double), typeof(PYSlider), new FrameworkPropertyMetadata(100.0, PlaceGrip));
 
         public double Maximum
         {
@@ -60,6 +60,14 @@ namespace LORSANIX
         public PYSlider()
         {
             this.InitializeComponent();
+            this.SizeChanged += (sender, e) => PlaceGrip(this, new DependencyPropertyChangedEventArgs());
+        }
+
+        // 値の位置につまみを置く
+        static void PlaceGrip(DependencyObject target, DependencyPropertyChangedEventArgs e)
+        {
+            var slider = (PYSlider)target;
+            slider.Grip.Margin = new Thickness((slider.Value - slider.Minimum) / (slider.Maximum - slider.Minimum) * (slider.ActualWidth - slider.Grip.Width), 0, 0, 0);
         }
 
         void Grip_DragDelta(object sender, DragDeltaEventArgs e)

@@ -24,7 +24,7 @@ namespace LORSANIX
         {
             return (ICommand)obj.GetValue(ClosingProperty);
         }
-        public static void SetClosing(DependencyObject obj, bool value)
+        public static void SetClosing(DependencyObject obj, ICommand value)
         {
             obj.SetValue(ClosingProperty, value);
         }

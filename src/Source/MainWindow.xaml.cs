@@ -17,6 +17,7 @@ namespace LORSANIX
         public MainWindow()
         {
             InitializeComponent();
+            this.DataContext = new MainWindowVM();
             this.MouseLeftButtonDown += (o, e) => DragMove();
         }
         #endregion
