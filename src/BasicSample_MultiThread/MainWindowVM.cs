@@ -71,28 +71,29 @@ namespace LORSANIX
 
             Action<object> adcResultArrived = delegate(object sender)
             {
-                if (m_admh == null) return;
-                m_admh.Stop();
+                var admh = m_admh; //UIスレッドがm_admhをnullにしても、ここでは同じデバイスを使う
+                if (admh == null) return;
+                admh.Stop();
 
-                int[] waveformADC1 = m_admh.GetWave(Channel.CH1);
-                int[] waveformADC2 = m_admh.GetWave(Channel.CH2);
+                int[] waveformADC1 = admh.GetWave(Channel.CH1);
+                int[] waveformADC2 = admh.GetWave(Channel.CH2);
                 if (waveformADC1 == null) return;
                 if (waveformADC2 == null) return;
 
 				double[] waveform1;
 				double[] waveform2;
 					
-				waveform1 = m_admh.CodeToVoltage(waveformADC1, Channel.CH1);
-				waveform1 = waveform1.ApplyWindowFunction(m_admh.Settings.WindowFunction);
-				waveform1 = waveform1.FFT(m_admh.Settings.CycleLength_ExponentOf2);
+				waveform1 = admh.CodeToVoltage(waveformADC1, Channel.CH1);
+				waveform1 = waveform1.ApplyWindowFunction(admh.Settings.WindowFunction);
+				waveform1 = waveform1.FFT(admh.Settings.CycleLength_ExponentOf2);
 
-				waveform2 = m_admh.CodeToVoltage(waveformADC2, Channel.CH2);
-				waveform2 = waveform2.ApplyWindowFunction(m_admh.Settings.WindowFunction);
-				waveform2 = waveform2.FFT(m_admh.Settings.CycleLength_ExponentOf2);
+				waveform2 = admh.CodeToVoltage(waveformADC2, Channel.CH2);
+				waveform2 = waveform2.ApplyWindowFunction(admh.Settings.WindowFunction);
+				waveform2 = waveform2.FFT(admh.Settings.CycleLength_ExponentOf2);
 	
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    if (m_admh == null) return; //リストが開かれた後にCloseすると既に中身がnullになっているのでここでもチェック
+                    if (m_admh != admh) return; //リストが開かれた後にCloseすると既に中身がnullになっているのでここでもチェック
                         FFTScreen.Lock();
                         FFTScreen.Clear();
                         FFTScreen.DrawGrid();
