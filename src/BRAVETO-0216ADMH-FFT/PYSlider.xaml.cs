@@ -24,7 +24,7 @@ namespace LORSANIX
         public double Value
         {
             get { return (double)GetValue(ValueProperty); }
-            set { SetValue(ValueProperty, Constrain(value, Minimum, Maximum)); }
+            set { SetValue(ValueProperty, value); }
         }
 
         public static readonly DependencyProperty MinimumProperty
@@ -63,10 +63,11 @@ namespace LORSANIX
             this.SizeChanged += (sender, e) => PlaceGrip(this, new DependencyPropertyChangedEventArgs());
         }
 
-        // 値の位置につまみを置く
+        // 値を範囲に収め直し、その位置につまみを置く
         static void PlaceGrip(DependencyObject target, DependencyPropertyChangedEventArgs e)
         {
             var slider = (PYSlider)target;
+            slider.CoerceValue(ValueProperty);
             slider.Grip.Margin = new Thickness((slider.Value - slider.Minimum) / (slider.Maximum - slider.Minimum) * (slider.ActualWidth - slider.Grip.Width), 0, 0, 0);
         }
 
