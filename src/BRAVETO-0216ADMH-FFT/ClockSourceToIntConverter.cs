@@ -22,7 +22,7 @@ namespace LORSANIX
         public object ConvertBack(object value, Type targetType,
             object parameter, CultureInfo culture)
         {
-            return (ClockSource)((byte)((int)value));
+            return (ClockSource)(int)value;
         }
     }
 }

@@ -149,7 +149,7 @@ namespace LORSANIX
         public void DrawWaveform
             (double[] waveformCh1, double[] waveformCh2, FFTAnalyserSettings settings)
         {
-            var hertzPerPixel = (double)settings.Span / ChartAreaWidth;
+            var hertzPerPixel = settings.Span / ChartAreaWidth;
             var dBVPerPixel = (double)settings.Div * NumberOfRows / ChartAreaHeight;
             Func<double, double, Point> coordinateTransformation = (double x, double y) =>
                 new Point {
@@ -218,14 +218,12 @@ namespace LORSANIX
             // 範囲外であれば何もしない。
             if ((x < 0) || (y < 0) || (x > ScreenWidth - 1) || (y > ScreenHeight - 1))
                 return;
-            var ptr =
-                (byte*)(ScreenBitmapSource.BackBuffer + 4 * (ScreenBitmapSource.PixelWidth * y + x))
-                ;
+            var ptr = (byte*)(ScreenBitmapSource.BackBuffer + 4 * (ScreenBitmapSource.PixelWidth * y + x));
             *(ptr++) = colour.B;
             *(ptr++) = colour.G;
             *(ptr++) = colour.R;
             *(ptr++) = 0xFF;
-            ScreenBitmapSource.AddDirtyRect(new System.Windows.Int32Rect(x, y, 1, 1));
+            ScreenBitmapSource.AddDirtyRect(new Int32Rect(x, y, 1, 1));
         }
 
         /** ////////////////////////////////////////////////////////////////////
@@ -293,7 +291,7 @@ namespace LORSANIX
           * Clear
           * 背景色でビットマップをクリアする。
           *////////////////////////////////////////////////////////////////////
-        public unsafe void Clear() { this.Clear(this.BackGroundColour); }
+        public void Clear() { this.Clear(this.BackGroundColour); }
 
         /** ////////////////////////////////////////////////////////////////////
           * Fill

@@ -229,8 +229,7 @@ namespace LORSANIX
             {
                 if (length > _ch1Buff.Count)
                 {
-                    retVal = null;
-                    return retVal;
+                    return null;
                 }
 
                 lock (_ch1Buff)
@@ -243,8 +242,7 @@ namespace LORSANIX
             {
                 if (length > _ch2Buff.Count)
                 {
-                    retVal = null;
-                    return retVal;
+                    return null;
                 }
                 lock (_ch2Buff)
                 {
@@ -281,7 +279,7 @@ namespace LORSANIX
 
         public Double IndexToTime(Int32 index)
         {
-            return ((double)Settings.ClockDivisionRatio + 1) / (double)(200 * 1000 * 1000) * (index - Settings.PretriggerLength);
+            return (Settings.ClockDivisionRatio + 1) / (double)(200 * 1000 * 1000) * (index - Settings.PretriggerLength);
         }
     }
 }
